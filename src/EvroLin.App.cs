@@ -1,0 +1,15 @@
+using System.Net.Http;
+using System.ServiceProcess;
+using System.Windows.Forms;
+
+namespace EvroLin
+{
+    /// <summary>
+    /// An entry shown in a list, displayed by its Name.
+    /// </summary>
+    internal sealed class NodeItem
+    {
+        public string Id, Name;
+        public override string ToString() { return Name; }
+    }
+}
