@@ -1,14 +1,21 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -111,6 +118,97 @@ namespace EvroLin {
    Require(count>=2,"Need two online nodes for switching test");
    Console.WriteLine("PASS: Windows HTTPS login, node listing, reusable device, switching and config creation. No host routes changed."); return 0;
    }catch(Exception ex){ Console.Error.WriteLine(ex); return 1; }finally{ if(token.Length>0){ try{ await Api.Call("logout",new Dictionary<string,object>(),token); }catch{} } }
+  }
+ }
+
+ internal static class Core {
+  public static readonly JavaScriptSerializer Json=new JavaScriptSerializer();
+  public const string Id="6f1c3e52-9a4d-4b7e-8d21-3c5f0a9e7b14", Tunnel="EvroLin";
+  // Under Mono the Program Files folder is "", so both paths are relative to the current folder.
+  public static readonly string Engine=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"WireGuard","wireguard.exe"), Wg=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"WireGuard","wg.exe");
+  public static bool EngineReady { get { return File.Exists(Engine) && File.Exists(Wg); } }
+  public static readonly string UserDir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"EvroLin");
+  // The helper protects this folder and its parent, so the parent is the program's own folder.
+  public static readonly string SecureDir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"EvroLin","Tunnel");
+  public static string S(Dictionary<string,object> d,string key){ object v; return d.TryGetValue(key,out v) && v!=null ? Convert.ToString(v,CultureInfo.InvariantCulture) : ""; }
+  public static bool B(Dictionary<string,object> d,string key){ object v; return d.TryGetValue(key,out v) && v is bool && (bool)v; }
+  public static long N(Dictionary<string,object> d,string key){ object v; return d.TryGetValue(key,out v) && (v is int || v is long || v is decimal) ? Convert.ToInt64(v,CultureInfo.InvariantCulture) : 0; }
+  public static void Save(string file,Dictionary<string,object> data){ Directory.CreateDirectory(UserDir); File.WriteAllBytes(Path.Combine(UserDir,file),ProtectedData.Protect(Encoding.UTF8.GetBytes(Json.Serialize(data)),null,DataProtectionScope.CurrentUser)); }
+  // A missing, unreadable or foreign file (one another account wrote) gives an empty dictionary.
+  public static Dictionary<string,object> Load(string file){
+   try{ return Json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(UserDir,file)),null,DataProtectionScope.CurrentUser))) ?? new Dictionary<string,object>(); }
+   catch{ return new Dictionary<string,object>(); }
+  }
+  public static string Run(string exe,string args,string input,int timeoutMs){
+   var start=new ProcessStartInfo(exe,args){ UseShellExecute=false, CreateNoWindow=true, RedirectStandardInput=input!=null, RedirectStandardOutput=true, RedirectStandardError=true };
+   using(var process=Process.Start(start)){
+    var output=process.StandardOutput.ReadToEndAsync(); var error=process.StandardError.ReadToEndAsync();
+    if(input!=null){ process.StandardInput.Write(input); process.StandardInput.Close(); }
+    if(!process.WaitForExit(timeoutMs)){ try{ process.Kill(); }catch{} throw new Exception(Path.GetFileName(exe)+" did not finish in time."); }
+    if(process.ExitCode!=0) throw new Exception(Path.GetFileName(exe)+" failed ("+process.ExitCode+"): "+error.Result.Trim());
+    return output.Result.Trim();
+   }
+  }
+  public static void ValidateKey(string key){ byte[] bytes=null; try{ if(key!=null && key.Length==44) bytes=Convert.FromBase64String(key); }catch(FormatException){} if(bytes==null || bytes.Length!=32) throw new Exception("Invalid WireGuard key."); }
+  public static string PublicKey(string privateKey){ string key=Run(Wg,"pubkey",privateKey,45000); ValidateKey(key); return key; }
+  // One key per account, kept by its name in any case, so the typed name and the one the service returns find the same key.
+  public static string PrivateKey(string username){
+   var keys=Load("keys.bin"); string name=username.Trim().ToLowerInvariant(), key=S(keys,name);
+   if(key.Length==0){ key=Run(Wg,"genkey",null,45000); ValidateKey(key); keys[name]=key; Save("keys.bin",keys); }
+   return key;
+  }
+  public static string Hash(byte[] bytes){ using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","").ToLowerInvariant(); }
+  // Backslashes before a quote or at the end are doubled, so the value stays one argument.
+  public static string Quote(string s){ return "\""+Regex.Replace(Regex.Replace(s,@"(\\*)""",@"$1$1\"""),@"(\\+)\z","$1$1")+"\""; }
+  public static string Configuration(Dictionary<string,object> details){
+   string key=S(details,"private_key"), server=S(details,"server_public_key"), address=S(details,"address"), endpoint=S(details,"endpoint");
+   ValidateKey(key); ValidateKey(server);
+   foreach(string item in address.Split(',')){ var m=Regex.Match(item.Trim(),@"\A([0-9A-Fa-f:.]+)/([0-9]{1,3})\z"); IPAddress ip; if(!m.Success || !IPAddress.TryParse(m.Groups[1].Value,out ip) || int.Parse(m.Groups[2].Value)>(ip.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork?32:128)) throw new Exception("Invalid VPN address."); }
+   var e=Regex.Match(endpoint,@"\A(\[[0-9A-Fa-f:.]+\]|[A-Za-z0-9.-]+):([0-9]{1,5})\z");
+   if(!e.Success || int.Parse(e.Groups[2].Value)<1 || int.Parse(e.Groups[2].Value)>65535) throw new Exception("Invalid VPN endpoint.");
+   return "[Interface]\r\nPrivateKey = "+key+"\r\nAddress = "+address+"\r\n\r\n[Peer]\r\nPublicKey = "+server+"\r\nAllowedIPs = 0.0.0.0/1, 128.0.0.0/1, ::/1, 8000::/1\r\nEndpoint = "+endpoint+"\r\n";
+  }
+  public static bool IsAdmin { get { using(var identity=WindowsIdentity.GetCurrent()) return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator); } }
+  // Full control for SYSTEM and Administrators only; inherit keeps the inherited rules.
+  public static void ProtectDirectory(string path,bool inherit){
+   var security=new DirectorySecurity(); security.SetAccessRuleProtection(!inherit,false);
+   foreach(var sid in new[]{WellKnownSidType.LocalSystemSid,WellKnownSidType.BuiltinAdministratorsSid}) security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid,null),FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
+   Directory.CreateDirectory(path); Directory.SetAccessControl(path,security);
+  }
+  // The helper shows its own error box, so these messages are short ones for the form's message label.
+  public static Task Elevate(string action){
+   return Task.Run(()=>{
+    Process process;
+    try{ process=Process.Start(new ProcessStartInfo(Application.ExecutablePath,"--helper-"+action){ Verb="runas", UseShellExecute=true }); }
+    catch(Win32Exception ex) when(ex.NativeErrorCode==1223){ throw new Exception("Windows permission was not approved."); }
+    using(process){ process.WaitForExit(); if(process.ExitCode!=0) throw new Exception("The VPN "+action+" step did not finish."); }
+   });
+  }
+  // Absent or stopped is false; null when the service manager itself cannot be asked.
+  public static bool? TunnelRunning(){
+   try{ using(var service=new ServiceController("WireGuardTunnel$"+Tunnel)) return service.Status==ServiceControllerStatus.Running; }
+   catch(InvalidOperationException ex) when((ex.InnerException as Win32Exception)?.NativeErrorCode==1060){ return false; }
+   catch{ return null; }
+  }
+  public static bool Running(){ return TunnelRunning()==true; }
+ }
+ internal static class Api {
+  internal sealed class ApiException : Exception { public readonly int Status; public ApiException(int status,string message):base(message){ Status=status; } }
+  private static readonly HttpClient Client=new HttpClient{ Timeout=TimeSpan.FromSeconds(30) };
+  // EVROLIN_API points runs and tests at another service, such as the stand-in on this machine.
+  private static readonly string Base=Environment.GetEnvironmentVariable("EVROLIN_API") ?? "https://controller.example/api/";
+  public static async Task<Dictionary<string,object>> Call(string action,Dictionary<string,object> body,string token){
+   using(var request=new HttpRequestMessage(body==null?HttpMethod.Get:HttpMethod.Post,Base+action)){
+    if(body!=null) request.Content=new StringContent(Core.Json.Serialize(body),Encoding.UTF8,"application/json");
+    if(!string.IsNullOrEmpty(token)) request.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",token);
+    using(var response=await Client.SendAsync(request).ConfigureAwait(false)){
+     string text=await response.Content.ReadAsStringAsync().ConfigureAwait(false); Dictionary<string,object> reply=null;
+     try{ reply=Core.Json.Deserialize<Dictionary<string,object>>(text); }catch{}
+     if(!response.IsSuccessStatusCode) throw new ApiException((int)response.StatusCode,reply!=null && Core.S(reply,"error").Length>0 ? Core.S(reply,"error") : "The VPN service refused the request ("+(int)response.StatusCode+").");
+     if(reply==null) throw new Exception("The VPN service sent an unreadable reply.");
+     return reply;
+    }
+   }
   }
  }
 }
