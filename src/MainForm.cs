@@ -199,7 +199,7 @@ namespace EvroLin {
 				status.Text = "Disconnected";
 				message.Text = "VPN disconnected.";
 			});
-			refresh = Button("Refresh locations & usage", RefreshAccount);
+			refresh = Button("Refresh locations && usage", RefreshAccount);
 			signout = Button("Sign out", async delegate {
 				// Disconnect first, while the token is still known. A failed logout call is
 				// ignored so sign-out still clears the saved session locally.
