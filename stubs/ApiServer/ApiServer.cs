@@ -59,8 +59,10 @@ namespace EvroLinStubs {
     try{
      var body=json.Deserialize<Dictionary<string,object>>(new StreamReader(context.Request.InputStream).ReadToEnd()) ?? new Dictionary<string,object>();
      string header=context.Request.Headers["Authorization"] ?? "";
-     reply=Answer(context.Request.Url.AbsolutePath.Substring("/api/".Length),body,header.StartsWith("Bearer ",StringComparison.Ordinal)?header.Substring(7):"");
-     if(stateFile!=null) File.WriteAllText(stateFile,json.Serialize(new Dictionary<string,object>{{"devices",devices},{"tokens",tokens}}));
+     string action=context.Request.Url.AbsolutePath.Substring("/api/".Length);
+     reply=Answer(action,body,header.StartsWith("Bearer ",StringComparison.Ordinal)?header.Substring(7):"");
+     // Only login, connect and logout change the devices and tokens; the account polls leave the file alone.
+     if(stateFile!=null && action!="account") File.WriteAllText(stateFile,json.Serialize(new Dictionary<string,object>{{"devices",devices},{"tokens",tokens}}));
     }
     catch(Refusal refusal){ status=refusal.Status; reply=new Dictionary<string,object>{{"error",refusal.Message}}; }
     catch(Exception ex){ status=400; reply=new Dictionary<string,object>{{"error","Bad request: "+ex.Message}}; }
