@@ -58,12 +58,18 @@ namespace EvroLin {
 		/// </summary>
 		void Reset(string subtitle) {
 			body.SuspendLayout();
+			var old = new Control[body.Controls.Count];
+			body.Controls.CopyTo(old, 0);
 			body.Controls.Clear();
+			// The labels own their fonts; the other controls use the form's.
+			foreach (var c in old) { c.Dispose(); if (c is Label) c.Font.Dispose(); }
 			body.RowStyles.Clear();
 			body.RowCount = 0;
 			var title = TextLabel("CYLEMEX", 25);
 			title.ForeColor = Accent;
+			var regular = title.Font;
 			title.Font = new Font("Segoe UI", 25, FontStyle.Bold);
+			regular.Dispose();
 			TextLabel("VPN", 12);
 			TextLabel(subtitle, 11);
 			message = TextLabel("", 10);
@@ -225,11 +231,13 @@ namespace EvroLin {
 			// it.
 			if (refreshing || token.Length == 0) return;
 			refreshing = true;
+			// Leaving the dashboard disposes its controls, so this one tells whether it is still shown.
+			var shown = nodes;
 			try {
 				var r = await Api.Call("account", null, token);
 				// The account call is awaited, so the user may have signed out meanwhile and the
 				// dashboard controls may be gone; stop before touching them.
-				if (nodes == null || nodes.IsDisposed) return;
+				if (shown == null || shown.IsDisposed) return;
 				// Keep the user's current pick across the list rebuild; before any pick exists,
 				// fall back to the node saved in the session.
 				var preferred = nodes.SelectedItem is NodeItem ? ((NodeItem)nodes.SelectedItem).Id : activeNode;
@@ -265,6 +273,7 @@ namespace EvroLin {
 				// the account is blocked.
 				connect.Enabled = !busy && nodes.Items.Count > 0 && !exhausted && !revoked;
 			} catch (Api.ApiException e) {
+				if (shown == null || shown.IsDisposed) return;
 				status.Text = ConnectionStatus.Describe(Core.TunnelRunning(), null, activeNode);
 				// An expired token makes every later poll fail too, so polling stops; the VPN
 				// tunnel itself is left running.
@@ -273,7 +282,7 @@ namespace EvroLin {
 			} catch (Exception e) {
 				// A refresh started before sign-out can fail after the dashboard has been
 				// replaced, so check the controls before writing to them.
-				if (message != null && !message.IsDisposed) {
+				if (shown != null && !shown.IsDisposed) {
 					status.Text = ConnectionStatus.Describe(Core.TunnelRunning(), null, activeNode);
 					message.Text = Friendly(e) + " You can still disconnect the VPN.";
 				}

@@ -6,8 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using EvroLin;
 using Xunit;
@@ -54,11 +56,15 @@ namespace EvroLinTests {
    using(var form=Open()){ Assert.NotNull(Nodes(form)); Until(()=>Shows(form,"traveler\n12.34 GB used · Unlimited")); Assert.Equal(2,Nodes(form).Items.Count); }
   }); }
   [Fact] public void SignOutEndsSessionAndShowsSignIn(){ OnUiThread(()=>{ using(var form=SignIn("demo","demo-password")){
-   Until(()=>Shows(form,"GB used")); string token=Core.S(Core.Load("session.bin"),"token");
-   Click(form,"Sign out"); Until(()=>All(form).OfType<Button>().Any(b=>b.Text=="Sign in"));
-   Assert.Empty(Core.Load("session.bin"));
-   var refused=Assert.Throws<AggregateException>(()=>Api.Call("account",null,token).Wait()).InnerException as Api.ApiException;
+   Until(()=>Shows(form,"GB used")); string token=Core.S(Core.Load("session.bin"),"token"); var dashboard=Nodes(form);
+   Click(form,"Sign out");
+   Api.ApiException refused=null; for(int i=0;refused==null && i<100;i++) try{ Api.Call("account",null,token).Wait(); }catch(AggregateException e){ refused=e.InnerException as Api.ApiException; }
    Assert.Equal(401,refused.Status);
+   // A poll whose reply comes after the sign-out, as one begun just before it can on a slow network, leaves the next screen alone.
+   var stale=(Task)typeof(MainForm).GetMethod("RefreshAccount",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(form,null);
+   Until(()=>stale.IsCompleted && All(form).OfType<Button>().Any(b=>b.Text=="Sign in"));
+   Assert.True(dashboard.IsDisposed); Assert.False(Shows(form,"Your login expired."));
+   Assert.Empty(Core.Load("session.bin"));
   } }); }
   [Fact] public void ApiTestPassesAgainstService(){ Assert.Equal(0,EvroLin.Tests.ApiTest(Path.Combine(Stage.Stubs,"demo-login.json")).Result); }
   [Fact] public void WrongPasswordShowsServiceMessage(){ OnUiThread(()=>{ using(var form=SignIn("demo","wrong")){
