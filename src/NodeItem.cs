@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.ServiceProcess;
-using System.Windows.Forms;
-
 namespace EvroLin
 {
     /// <summary>
