@@ -58,6 +58,7 @@ namespace EvroLinTests {
   [Fact] public void SignOutEndsSessionAndShowsSignIn(){ OnUiThread(()=>{ using(var form=SignIn("demo","demo-password")){
    Until(()=>Shows(form,"GB used")); string token=Core.S(Core.Load("session.bin"),"token"); var dashboard=Nodes(form);
    Click(form,"Sign out");
+   // Probed without Until, which pumps messages: the sign-out waits on this thread with its token still set, so the poll below is a stale one.
    Api.ApiException refused=null; for(int i=0;refused==null && i<100;i++) try{ Api.Call("account",null,token).Wait(); }catch(AggregateException e){ refused=e.InnerException as Api.ApiException; }
    Assert.Equal(401,refused.Status);
    // A poll whose reply comes after the sign-out, as one begun just before it can on a slow network, leaves the next screen alone.
